@@ -153,12 +153,13 @@ namespace PstEngine
                     Console.Error.WriteLine($"GMAIL_API_ERROR:{statusCode}:{errorContent}");
                     
                     string friendlyMessage;
-                    // 401, 403 and 429 get a fixed message for the user. Any other status passes
-                    // the raw response body through.
+                    // 401, 403 and 429 get a fixed message for the user; the 401 one carries the
+                    // status, which SendEmailMessageAsync looks for to refresh the token and retry.
+                    // Any other status passes the raw response body through.
                     switch(statusCode)
                     {
                         case 401:
-                            friendlyMessage = "Authentication failed. Please sign in again with Google.";
+                            friendlyMessage = "Authentication failed (401 Unauthorized). Please sign in again with Google.";
                             break;
                         case 403:
                             friendlyMessage = "Insufficient permissions. Please sign out and sign in again to grant insert/modify permissions.";

@@ -10,10 +10,16 @@ namespace PstEngine.Tests
     // Runs the built program as a process and writes its .msg inputs with MsgKit.
     static class Engine
     {
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+
         public static (int Exit, string Out, string Err) Run(IDictionary<string, string> env, params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "PstEngine.dll"));
+            return Exec("dotnet", env, args.Prepend(Path.Combine(AppContext.BaseDirectory, "PstEngine.dll")));
+        }
+
+        public static (int Exit, string Out, string Err) Exec(string program, IDictionary<string, string> env, IEnumerable<string> args)
+        {
+            var start = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var arg in args)
                 start.ArgumentList.Add(arg);
             foreach (var (name, value) in env ?? new Dictionary<string, string>())
@@ -69,7 +75,8 @@ namespace PstEngine.Tests
         private static string Save(string folder, string name, Email item)
         {
             string path = Path.Combine(folder, name.Replace(' ', '-') + ".msg");
-            item.Save(path);
+            // Contact, Appointment and Task hide Email.Save with their own, which writes their class.
+            ((dynamic)item).Save(path);
             return path;
         }
     }
