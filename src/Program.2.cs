@@ -54,7 +54,7 @@ namespace PstEngine
                 else if (msg.ClientSubmitTime != DateTime.MinValue)
                     rfc822.AppendLine($"Date: {msg.ClientSubmitTime:R}");
                 else
-                    rfc822.AppendLine($"Date: {DateTime.Now:R}");
+                    rfc822.AppendLine($"Date: {DateTime.UtcNow:R}");
 
                 // Store data type and original message class metadata in the RFC822 headers
                 rfc822.AppendLine($"X-PST-Data-Type: {dataType}");
@@ -83,7 +83,7 @@ namespace PstEngine
                 {
                     rfc822.AppendLine($"--{boundary}");
                     rfc822.AppendLine("Content-Type: text/html; charset=UTF-8");
-                    rfc822.AppendLine("Content-Transfer-Encoding: quoted-printable");
+                    rfc822.AppendLine("Content-Transfer-Encoding: 8bit");
                     rfc822.AppendLine();
                 }
 
@@ -365,22 +365,22 @@ namespace PstEngine
                 switch (dataType.ToLower())
                 {
                     case "calendar":
-                        return await SendCalendarEventViaGraphAsync(msg, accessToken, destinationFolder);
+                        return await SendCalendarEventViaGraphAsync(msg, accessToken, destinationFolder, targetUserEmail);
                     
                     case "contacts":
-                        return await SendContactViaGraphAsync(msg, accessToken, destinationFolder);
+                        return await SendContactViaGraphAsync(msg, accessToken, destinationFolder, targetUserEmail);
                     
                     case "tasks":
-                        return await SendTaskViaGraphAsync(msg, accessToken, destinationFolder);
+                        return await SendTaskViaGraphAsync(msg, accessToken, destinationFolder, targetUserEmail);
                     
                     case "journal":
-                        return await SendJournalViaGraphAsync(msg, accessToken, destinationFolder);
+                        return await SendJournalViaGraphAsync(msg, accessToken, destinationFolder, targetUserEmail);
                     
                     case "notes":
-                        return await SendNoteViaGraphAsync(msg, accessToken, destinationFolder);
+                        return await SendNoteViaGraphAsync(msg, accessToken, destinationFolder, targetUserEmail);
                     
                     case "distributionlist":
-                        return await SendDistributionListViaGraphAsync(msg, accessToken, destinationFolder);
+                        return await SendDistributionListViaGraphAsync(msg, accessToken, destinationFolder, targetUserEmail);
                         
                     // These types have no Graph item of their own, so they go through the same
                     // email path as plain mail.
@@ -603,23 +603,23 @@ namespace PstEngine
                     throw new Exception($"Failed to upload message to folder '{destinationFolder}'. See logs for details.");
                 }
 
-                // Last resort: ask Graph to send the message
+                // A blank or Inbox folder: the message is created in the Inbox, not sent
                 var sendContent = new System.Net.Http.StringContent(
-                    JsonConvert.SerializeObject(new { message = messageBody }),
+                    JsonConvert.SerializeObject(messageBody),
                     System.Text.Encoding.UTF8,
                     "application/json");
 
-                var sendResponse = await client.PostAsync($"{baseEndpoint}/sendMail", sendContent);
+                var sendResponse = await client.PostAsync($"{baseEndpoint}/mailFolders/inbox/messages", sendContent);
                 
                 if (sendResponse.IsSuccessStatusCode)
                 {
-                    Logger.LogInfo("Email sent successfully via Graph API");
+                    Logger.LogInfo("Email stored in Inbox via Graph API");
                     return true;
                 }
                 else
                 {
                     var error = await sendResponse.Content.ReadAsStringAsync();
-                    throw new Exception($"Graph API sendMail error: {error}");
+                    throw new Exception($"Graph API error: {error}");
                 }
             }
         }
@@ -627,7 +627,7 @@ namespace PstEngine
         /// <summary>
         /// Send calendar event to Office 365 via Microsoft Graph API
         /// </summary>
-        private static async Task<bool> SendCalendarEventViaGraphAsync(MapiMessage msg, string accessToken, string calendarName)
+        private static async Task<bool> SendCalendarEventViaGraphAsync(MapiMessage msg, string accessToken, string calendarName, string targetUserEmail)
         {
             using (var client = new System.Net.Http.HttpClient())
             {
@@ -650,7 +650,7 @@ namespace PstEngine
                     };
 
                     // Set start time
-                    DateTime startTime = msg.ClientSubmitTime != DateTime.MinValue ? msg.ClientSubmitTime : DateTime.Now;
+                    DateTime startTime = msg.ClientSubmitTime != DateTime.MinValue ? msg.ClientSubmitTime : DateTime.UtcNow;
 
                     try
                     {
@@ -699,7 +699,8 @@ namespace PstEngine
                     }
 
                     // Get or create calendar folder
-                    string calendarId = await GetOrCreateCalendarAsync(client, calendarName);
+                    string baseEndpoint = await GetGraphBaseEndpointAsync(client, targetUserEmail);
+                    string calendarId = await GetOrCreateCalendarAsync(client, baseEndpoint, calendarName);
                     
                     var content = new System.Net.Http.StringContent(
                         JsonConvert.SerializeObject(eventPayload),
@@ -709,8 +710,8 @@ namespace PstEngine
                     // An empty calendar id sends the event to the default calendar rather than
                     // failing.
                     string endpoint = string.IsNullOrWhiteSpace(calendarId) 
-                        ? "https://graph.microsoft.com/v1.0/me/events"
-                        : $"https://graph.microsoft.com/v1.0/me/calendars/{calendarId}/events";
+                        ? $"{baseEndpoint}/events"
+                        : $"{baseEndpoint}/calendars/{calendarId}/events";
 
                     var response = await client.PostAsync(endpoint, content);
 
@@ -737,7 +738,7 @@ namespace PstEngine
         /// <summary>
         /// Send contact to Office 365 via Microsoft Graph API
         /// </summary>
-        private static async Task<bool> SendContactViaGraphAsync(MapiMessage msg, string accessToken, string folderName)
+        private static async Task<bool> SendContactViaGraphAsync(MapiMessage msg, string accessToken, string folderName, string targetUserEmail)
         {
             using (var client = new System.Net.Http.HttpClient())
             {
@@ -774,7 +775,7 @@ namespace PstEngine
                         // Only the first match is kept. It is case-sensitive, so "Phone:" matches
                         // but "phone:" does not, and it is stored as the mobile phone number. For
                         // example, "Tel: +1 (555) 010-2000" gives "+1 (555) 010-2000".
-                        var phonePattern = System.Text.RegularExpressions.Regex.Match(msg.Body, @"(?:Phone|Tel|Mobile):\s*([+\d\s\-\(\)]+)");
+                        var phonePattern = System.Text.RegularExpressions.Regex.Match(msg.Body, @"(?:Phone|Tel|Mobile):\s*([+\d \-\(\)]+)");
                         if (phonePattern.Success)
                         {
                             contactPayload["mobilePhone"] = phonePattern.Groups[1].Value.Trim();
@@ -790,7 +791,8 @@ namespace PstEngine
                     }
 
                     // Get or create contact folder
-                    var contactFolderId = await GetOrCreateContactFolderAsync(client, folderName);
+                    string baseEndpoint = await GetGraphBaseEndpointAsync(client, targetUserEmail);
+                    var contactFolderId = await GetOrCreateContactFolderAsync(client, baseEndpoint, folderName);
                     
                     var content = new System.Net.Http.StringContent(
                         JsonConvert.SerializeObject(contactPayload),
@@ -799,8 +801,8 @@ namespace PstEngine
 
                     // An empty folder id files the contact in the default contacts folder.
                     string endpoint = string.IsNullOrWhiteSpace(contactFolderId)
-                        ? "https://graph.microsoft.com/v1.0/me/contacts"
-                        : $"https://graph.microsoft.com/v1.0/me/contactFolders/{contactFolderId}/contacts";
+                        ? $"{baseEndpoint}/contacts"
+                        : $"{baseEndpoint}/contactFolders/{contactFolderId}/contacts";
 
                     var response = await client.PostAsync(endpoint, content);
 

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft's token endpoint (login.microsoftonline.com) and Microsoft Graph
 // (graph.microsoft.com), under /me and /users/{id}: the user, mail folders, messages (create,
-// move, sendMail), calendars and events, contact folders and contacts, To Do lists and tasks.
+// move), calendars and events, contact folders and contacts, To Do lists and tasks.
 // Stored items are written to graph/<mailbox>/{mail,calendars,contacts,todo}/<folder name>/<id>.json.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -22,7 +22,6 @@ static class MicrosoftStub
     private static readonly Dictionary<string, (string Kind, string Folder)> Defaults = new()
     {
         ["messages"] = ("mail", "Drafts"),
-        ["sendMail"] = ("mail", "Sent Items"),
         ["events"] = ("calendars", "Calendar"),
         ["contacts"] = ("contacts", "Contacts")
     };
@@ -31,7 +30,7 @@ static class MicrosoftStub
     {
         var folders = new List<(string Kind, string Id, string Name)>
         {
-            ("mail", "inbox", "Inbox"), ("mail", "drafts", "Drafts"), ("mail", "sentitems", "Sent Items"),
+            ("mail", "inbox", "Inbox"), ("mail", "drafts", "Drafts"),
             ("calendars", "calendar", "Calendar"), ("todo", "tasks", "Tasks")
         };
         var messageFiles = new Dictionary<string, string>();
@@ -70,7 +69,7 @@ static class MicrosoftStub
 
             lock (folders)
             {
-                IResult Store(string kind, string folderName, JsonNode item, int status)
+                IResult Store(string kind, string folderName, JsonNode item)
                 {
                     string id = Guid.NewGuid().ToString("N");
                     item["id"] = id;
@@ -78,7 +77,7 @@ static class MicrosoftStub
                     Tokens.Save(file, item.ToJsonString());
                     if (kind == "mail")
                         messageFiles[id] = file;
-                    return status == 202 ? Results.Accepted() : Results.Json(item, statusCode: status);
+                    return Results.Json(item, statusCode: 201);
                 }
 
                 var collection = Regex.Match(rest, "^(mailFolders|calendars|contactFolders|todo/lists)(?:/([^/]+)/([A-Za-z]+))?$");
@@ -101,11 +100,11 @@ static class MicrosoftStub
                     var target = ofKind.FirstOrDefault(f => f.Id == collection.Groups[2].Value);
                     if (target.Id == null || collection.Groups[3].Value != items || !isPost)
                         return Error(404, "ErrorItemNotFound", "The specified object was not found in the store.");
-                    return Store(kind, target.Name, body, 201);
+                    return Store(kind, target.Name, body);
                 }
 
                 if (isPost && Defaults.TryGetValue(rest, out var into))
-                    return rest == "sendMail" ? Store(into.Kind, into.Folder, body["message"], 202) : Store(into.Kind, into.Folder, body, 201);
+                    return Store(into.Kind, into.Folder, body);
 
                 var move = Regex.Match(rest, "^messages/([^/]+)/move$");
                 if (isPost && move.Success)

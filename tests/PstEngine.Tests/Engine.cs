@@ -41,7 +41,7 @@ namespace PstEngine.Tests
             using var email = new Email(new Sender("ann@example.org", "Ann"), subject);
             email.Recipients.AddTo("bob@contoso.com", "Bob");
             email.BodyText = $"Body of {subject}\nFrom the archive";
-            email.BodyHtml = $"<p>Body of {subject}</p>\nFrom the archive";
+            email.BodyHtml = $"<table width=100%><tr><td>Body of {subject}</td></tr></table>\nFrom the archive";
             email.SentOn = new DateTime(2024, 3, 1, 9, 30, 0, DateTimeKind.Utc);
             if (attachment != null)
                 email.Attachments.Add(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("attached text")), attachment);

@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -36,6 +38,7 @@ namespace PstEngine.Tests
             var reports = stubs.Stored("gmail", "alice@gmail.com", "Reports");
             Assert.Equal(2, reports.Length);
             Assert.All(reports, eml => Assert.Contains("Content-Disposition: attachment; filename=\"notes.txt\"", eml));
+            Assert.Contains("<table width=100%>", MimeKit.MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(reports[0]))).HtmlBody);
             Assert.Empty(stubs.Stored("gmail", "alice@gmail.com", "REPORTS"));
             var card = Assert.Single(stubs.Stored("gmail", "alice@gmail.com", "Contacts"));
             Assert.Contains("Subject: [Contacts] Jo Bloggs", card);
@@ -64,8 +67,10 @@ namespace PstEngine.Tests
             string[] items = { Engine.Email(folder, "Quarterly report", "notes.txt"), Engine.Appointment(folder, "Planning"), Engine.Contact(folder, "Jo Bloggs"), Engine.Task(folder, "Review") };
 
             var run = Run(Office365.Concat(new[] { "--refresh-token", "o365-refresh", "--folder", "Imported" }).Concat(items).ToArray());
+            var inbox = Run(Office365.Concat(new[] { "--refresh-token", "o365-refresh", items[0] }).ToArray());
 
-            Assert.Equal(0, run.Exit);
+            Assert.Equal(0, run.Exit + inbox.Exit);
+            Assert.Single(stubs.Stored("graph", "bob@contoso.com", "mail", "Inbox"));
             Assert.Contains("\"name\":\"notes.txt\"", Assert.Single(stubs.Stored("graph", "bob@contoso.com", "mail", "Imported")));
             Assert.Contains("\"location\":{\"displayName\":\"Room 4\"}", Assert.Single(stubs.Stored("graph", "bob@contoso.com", "calendars", "Imported")));
             Assert.Contains("\"displayName\":\"Jo Bloggs\"", Assert.Single(stubs.Stored("graph", "bob@contoso.com", "contacts", "Imported")));
@@ -73,15 +78,18 @@ namespace PstEngine.Tests
         }
 
         [Fact]
-        public void Office365ClientCredentialsStoresEmailInTheUsersMailbox()
+        public void Office365ClientCredentialsStoresEachTypeInTheUsersMailbox()
         {
-            string email = Engine.Email(folder, "App only");
+            string[] items = { Engine.Email(folder, "App only"), Engine.Appointment(folder, "Planning"), Engine.Contact(folder, "Jo Bloggs"), Engine.Task(folder, "Review") };
 
-            var run = Run(Office365.Concat(new[] { "--username", "bob@contoso.com", "--folder", "AppOnly", email }).ToArray());
+            var run = Run(Office365.Concat(new[] { "--username", "bob@contoso.com", "--folder", "AppOnly" }).Concat(items).ToArray());
 
             Assert.Equal(0, run.Exit);
             Assert.Contains("users/bob@contoso.com/mailFolders", run.Out);
             Assert.Contains("\"subject\":\"App only\"", Assert.Single(stubs.Stored("graph", "bob@contoso.com", "mail", "AppOnly")));
+            Assert.Single(stubs.Stored("graph", "bob@contoso.com", "calendars", "AppOnly"));
+            Assert.Single(stubs.Stored("graph", "bob@contoso.com", "contacts", "AppOnly"));
+            Assert.Single(stubs.Stored("graph", "bob@contoso.com", "todo", "AppOnly"));
         }
 
         [Fact]
