@@ -458,6 +458,27 @@ namespace PstEngine
             }
         }
 
+        /// <summary>
+        /// The Graph base for the mailbox: /me when the token has a signed-in user, else
+        /// /users/{targetUserEmail} (an app-only token).
+        /// </summary>
+        private static async Task<string> GetGraphBaseEndpointAsync(System.Net.Http.HttpClient client, string targetUserEmail)
+        {
+            // Check if /me endpoint is accessible (requires user context)
+            var canUseMeEndpoint = false;
+            try
+            {
+                var testResponse = await client.GetAsync("https://graph.microsoft.com/v1.0/me");
+                canUseMeEndpoint = testResponse.IsSuccessStatusCode;
+            }
+            catch { }
+                
+            // Build endpoint base: use /me if available, otherwise /users/{email}
+            return canUseMeEndpoint 
+                ? "https://graph.microsoft.com/v1.0/me" 
+                : $"https://graph.microsoft.com/v1.0/users/{targetUserEmail}";
+        }
+
         private static async Task<bool> SendEmailViaGraphAsync(MapiMessage msg, string accessToken, string destinationFolder, string targetUserEmail)
         {
             using (var client = new System.Net.Http.HttpClient())
@@ -468,19 +489,7 @@ namespace PstEngine
                 var mailConversionOptions = new Aspose.Email.Mapi.MailConversionOptions();
                 var mailMsg = msg.ToMailMessage(mailConversionOptions);
 
-                // Check if /me endpoint is accessible (requires user context)
-                var canUseMeEndpoint = false;
-                try
-                {
-                    var testResponse = await client.GetAsync("https://graph.microsoft.com/v1.0/me");
-                    canUseMeEndpoint = testResponse.IsSuccessStatusCode;
-                }
-                catch { }
-                
-                // Build endpoint base: use /me if available, otherwise /users/{email}
-                var baseEndpoint = canUseMeEndpoint 
-                    ? "https://graph.microsoft.com/v1.0/me" 
-                    : $"https://graph.microsoft.com/v1.0/users/{targetUserEmail}";
+                var baseEndpoint = await GetGraphBaseEndpointAsync(client, targetUserEmail);
 
                 var messageBody = new Dictionary<string, object>
                 {

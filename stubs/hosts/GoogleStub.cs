@@ -19,11 +19,11 @@ static class GoogleStub
                 return Results.Json(new { error = "invalid_client", error_description = "The OAuth client was not found." }, statusCode: 401);
             if (form["grant_type"] != "refresh_token" || form["refresh_token"] != RefreshToken)
                 return Results.Json(new { error = "invalid_grant", error_description = "Bad Request" }, statusCode: 400);
-            return tokens.Issue("google", Account, false);
+            return tokens.Issue("google", Account);
         }).RequireHost("oauth2.googleapis.com");
 
         var gmail = app.MapGroup("/gmail/v1/users/me").RequireHost("gmail.googleapis.com");
-        gmail.AddEndpointFilter(async (context, next) => tokens.Find(context.HttpContext.Request, "google") == null
+        gmail.AddEndpointFilter(async (context, next) => !tokens.Find(context.HttpContext.Request, "google", out _)
             ? Error(401, "Request had invalid authentication credentials. Expected OAuth 2 access token.", "UNAUTHENTICATED")
             : await next(context));
 

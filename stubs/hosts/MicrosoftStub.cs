@@ -43,19 +43,18 @@ static class MicrosoftStub
             if (form["client_id"] != ClientId || form["client_secret"] != ClientSecret)
                 return Results.Json(new { error = "invalid_client", error_description = "Invalid client secret provided." }, statusCode: 401);
             if (form["grant_type"] == "client_credentials" && form["scope"] == "https://graph.microsoft.com/.default")
-                return tokens.Issue("microsoft", null, true);
+                return tokens.Issue("microsoft", null);
             if (form["grant_type"] == "refresh_token" && form["refresh_token"] == RefreshToken)
-                return tokens.Issue("microsoft", Mailbox, false);
+                return tokens.Issue("microsoft", Mailbox);
             return Results.Json(new { error = "invalid_grant", error_description = "The refresh token is invalid." }, statusCode: 400);
         }).RequireHost("login.microsoftonline.com");
 
         app.Map("/v1.0/{**path}", async (string path, HttpContext context) =>
         {
-            var caller = tokens.Find(context.Request, "microsoft");
-            if (caller == null)
+            if (!tokens.Find(context.Request, "microsoft", out var account))
                 return Error(401, "InvalidAuthenticationToken", "Access token validation failure.");
             var route = Regex.Match(path, "^(?:me|users/([^/]+))(?:/(.*))?$");
-            string mailbox = route.Groups[1].Success ? Uri.UnescapeDataString(route.Groups[1].Value) : caller.Value.Account;
+            string mailbox = route.Groups[1].Success ? Uri.UnescapeDataString(route.Groups[1].Value) : account;
             if (!route.Success || mailbox == null)
                 return Error(400, "BadRequest", "/me request is only valid with delegated authentication flow.");
             if (!mailbox.Equals(Mailbox, StringComparison.OrdinalIgnoreCase))

@@ -62,24 +62,25 @@ static async Task Tunnel(TcpClient client, int httpsPort)
     }
 }
 
-// Access tokens that the two token endpoints issued, each with its account and whether it is app-only.
+// Access tokens that the two token endpoints issued, each with its account (none for an app-only token).
 class Tokens
 {
-    private readonly ConcurrentDictionary<string, (string Issuer, string Account, bool AppOnly)> issued = new();
+    private readonly ConcurrentDictionary<string, (string Issuer, string Account)> issued = new();
 
-    public IResult Issue(string issuer, string account, bool appOnly)
+    public IResult Issue(string issuer, string account)
     {
         string token = $"{issuer}-{Guid.NewGuid():N}";
-        issued[token] = (issuer, account, appOnly);
+        issued[token] = (issuer, account);
         return Results.Json(new { access_token = token, token_type = "Bearer", expires_in = 3599 });
     }
 
-    public (string Account, bool AppOnly)? Find(HttpRequest request, string issuer)
+    public bool Find(HttpRequest request, string issuer, out string account)
     {
         string header = request.Headers.Authorization.ToString();
-        return header.StartsWith("Bearer ") && issued.TryGetValue(header.Substring(7), out var found) && found.Issuer == issuer
-            ? (found.Account, found.AppOnly)
-            : null;
+        (string Issuer, string Account) found = default;
+        bool known = header.StartsWith("Bearer ") && issued.TryGetValue(header.Substring(7), out found) && found.Issuer == issuer;
+        account = found.Account;
+        return known;
     }
 
     public static void Save(string path, string text)
