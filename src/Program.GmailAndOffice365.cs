@@ -17,7 +17,7 @@ namespace PstEngine
         /// a single text/html part. The method returns true on success and never returns false.
         /// Every failure, including a non-success status, is logged and then thrown.
         /// </summary>
-        private static async Task<bool> SaveEmailToGmail(System.Net.Http.HttpClient client, Aspose.Email.Mapi.MapiMessage msg, string destinationFolder, string dataType)
+        private static async Task<bool> SaveEmailToGmail(System.Net.Http.HttpClient client, MapiMessage msg, string destinationFolder, string dataType)
         {
             try
             {
@@ -25,7 +25,7 @@ namespace PstEngine
                 // creation throws, no insert request is made.
                 var labelId = await GetOrCreateGmailLabelAsync(client, destinationFolder);
                 
-                var mailConversionOptions = new Aspose.Email.Mapi.MailConversionOptions();
+                var mailConversionOptions = new MailConversionOptions();
                 var mailMsg = msg.ToMailMessage(mailConversionOptions);
                 var rfc822 = new System.Text.StringBuilder();
                 
@@ -187,7 +187,7 @@ namespace PstEngine
         /// <summary>
         /// Save a calendar event to Gmail as a structured email
         /// </summary>
-        private static async Task<bool> SaveCalendarToGmail(System.Net.Http.HttpClient client, Aspose.Email.Mapi.MapiMessage msg, string destinationFolder)
+        private static async Task<bool> SaveCalendarToGmail(System.Net.Http.HttpClient client, MapiMessage msg, string destinationFolder)
         {
             Logger.LogInfo("Saving calendar event to Gmail");
             
@@ -198,7 +198,7 @@ namespace PstEngine
         /// <summary>
         /// Save a contact to Gmail as a structured email
         /// </summary>
-        private static async Task<bool> SaveContactToGmail(System.Net.Http.HttpClient client, Aspose.Email.Mapi.MapiMessage msg, string destinationFolder)
+        private static async Task<bool> SaveContactToGmail(System.Net.Http.HttpClient client, MapiMessage msg, string destinationFolder)
         {
             Logger.LogInfo("Saving contact to Gmail");
             return await SaveEmailToGmail(client, msg, destinationFolder, "Contacts");
@@ -207,7 +207,7 @@ namespace PstEngine
         /// <summary>
         /// Save a task to Gmail as a structured email
         /// </summary>
-        private static async Task<bool> SaveTaskToGmail(System.Net.Http.HttpClient client, Aspose.Email.Mapi.MapiMessage msg, string destinationFolder)
+        private static async Task<bool> SaveTaskToGmail(System.Net.Http.HttpClient client, MapiMessage msg, string destinationFolder)
         {
             Logger.LogInfo("Saving task to Gmail");
             return await SaveEmailToGmail(client, msg, destinationFolder, "Tasks");
@@ -412,7 +412,7 @@ namespace PstEngine
                 client.DefaultRequestHeaders.Authorization = 
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
 
-                var mailConversionOptions = new Aspose.Email.Mapi.MailConversionOptions();
+                var mailConversionOptions = new MailConversionOptions();
                 var mailMsg = msg.ToMailMessage(mailConversionOptions);
 
                 var message = new
@@ -486,7 +486,7 @@ namespace PstEngine
                 client.DefaultRequestHeaders.Authorization = 
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
 
-                var mailConversionOptions = new Aspose.Email.Mapi.MailConversionOptions();
+                var mailConversionOptions = new MailConversionOptions();
                 var mailMsg = msg.ToMailMessage(mailConversionOptions);
 
                 var baseEndpoint = await GetGraphBaseEndpointAsync(client, targetUserEmail);
@@ -573,7 +573,7 @@ namespace PstEngine
                         var postResp = await client.PostAsync($"{baseEndpoint}/messages", postMessageContent);
                         if (postResp.IsSuccessStatusCode)
                         {
-                            dynamic created = Newtonsoft.Json.JsonConvert.DeserializeObject(await postResp.Content.ReadAsStringAsync());
+                            dynamic created = JsonConvert.DeserializeObject(await postResp.Content.ReadAsStringAsync());
                             string messageId = created?.id;
                             if (!string.IsNullOrEmpty(messageId))
                             {
@@ -692,7 +692,7 @@ namespace PstEngine
                             // The location is taken from the first line shaped like "Location:",
                             // "Where:" or "Venue:", in any letter case, up to the line end. For
                             // example, "Where: Room 4" gives "Room 4". Regex errors are ignored.
-                            var locationMatch = System.Text.RegularExpressions.Regex.Match(msg.Body, @"(?:Location|Where|Venue):\s*([^\r\n]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            var locationMatch = Regex.Match(msg.Body, @"(?:Location|Where|Venue):\s*([^\r\n]+)", RegexOptions.IgnoreCase);
                             if (locationMatch.Success)
                                 location = locationMatch.Groups[1].Value.Trim();
                         }
@@ -784,7 +784,7 @@ namespace PstEngine
                         // Only the first match is kept. It is case-sensitive, so "Phone:" matches
                         // but "phone:" does not, and it is stored as the mobile phone number. For
                         // example, "Tel: +1 (555) 010-2000" gives "+1 (555) 010-2000".
-                        var phonePattern = System.Text.RegularExpressions.Regex.Match(msg.Body, @"(?:Phone|Tel|Mobile):\s*([+\d \-\(\)]+)");
+                        var phonePattern = Regex.Match(msg.Body, @"(?:Phone|Tel|Mobile):\s*([+\d \-\(\)]+)");
                         if (phonePattern.Success)
                         {
                             contactPayload["mobilePhone"] = phonePattern.Groups[1].Value.Trim();

@@ -282,7 +282,7 @@ namespace PstEngine
                 // The bearer token is set once on this client, and every per-type handler below
                 // sends its requests through it.
                 client.DefaultRequestHeaders.Authorization =
-                    new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
+                    new AuthenticationHeaderValue("Bearer", accessToken);
 
                 try
                 {
