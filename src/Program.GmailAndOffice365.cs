@@ -25,8 +25,7 @@ namespace PstEngine
                 // creation throws, no insert request is made.
                 var labelId = await GetOrCreateGmailLabelAsync(client, destinationFolder);
                 
-                var mailConversionOptions = new MailConversionOptions();
-                var mailMsg = msg.ToMailMessage(mailConversionOptions);
+                var mailMsg = msg.ToMailMessage(new MailConversionOptions());
                 var rfc822 = new System.Text.StringBuilder();
                 
                 // Headers
@@ -88,8 +87,7 @@ namespace PstEngine
                 }
 
                 // Use the new body formatter based on data type
-                string formattedBody = FormatBodyForDataType(msg, dataType);
-                rfc822.AppendLine(formattedBody);
+                rfc822.AppendLine(FormatBodyForDataType(msg, dataType));
 
                 if (hasAttachments)
                 {
@@ -120,8 +118,7 @@ namespace PstEngine
                 }
 
                 // Base64URL encode the RFC822 message
-                string rfc822StrFull = rfc822.ToString();
-                string base64Raw = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(rfc822StrFull));
+                string base64Raw = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(rfc822.ToString()));
                 // Gmail's raw field expects base64url without padding, so '=' is trimmed and '+'
                 // and '/' become '-' and '_'. For example, "ab+/==" is sent as "ab-_".
                 string base64EncodedStr = base64Raw.TrimEnd('=').Replace('+', '-').Replace('/', '_');
@@ -412,8 +409,7 @@ namespace PstEngine
                 client.DefaultRequestHeaders.Authorization = 
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
 
-                var mailConversionOptions = new MailConversionOptions();
-                var mailMsg = msg.ToMailMessage(mailConversionOptions);
+                var mailMsg = msg.ToMailMessage(new MailConversionOptions());
 
                 var message = new
                 {
@@ -486,8 +482,7 @@ namespace PstEngine
                 client.DefaultRequestHeaders.Authorization = 
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
 
-                var mailConversionOptions = new MailConversionOptions();
-                var mailMsg = msg.ToMailMessage(mailConversionOptions);
+                var mailMsg = msg.ToMailMessage(new MailConversionOptions());
 
                 var baseEndpoint = await GetGraphBaseEndpointAsync(client, targetUserEmail);
 

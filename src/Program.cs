@@ -261,8 +261,7 @@ namespace PstEngine
                 {
                     var createContent = await createResponse.Content.ReadAsStringAsync();
                     dynamic createdLabel = JsonConvert.DeserializeObject(createContent);
-                    string labelId = createdLabel.id.ToString();
-                    return labelId;
+                    return createdLabel.id.ToString();
                 }
             }
             catch (Exception ex)
