@@ -34,16 +34,16 @@ namespace PstEngine
                 if (mailMsg.From != null)
                     rfc822.AppendLine($"From: {mailMsg.From.Address}");
 
-                string originalSubject = mailMsg.Subject ?? "";
+                string subject = mailMsg.Subject ?? "";
                 // Every type except "email" (any letter case) gets a bracketed prefix, so a task
                 // arrives with a subject like "[Tasks] Review". Because the check is not
                 // case-sensitive, "Email" gets no prefix.
                 if (dataType.ToLower() != "email")
                 {
-                    originalSubject = "[" + dataType + "] " + originalSubject;
+                    subject = "[" + dataType + "] " + subject;
                 }
 
-                rfc822.AppendLine($"Subject: {originalSubject}");
+                rfc822.AppendLine($"Subject: {subject}");
 
                 // A DateTime.MinValue time means the item has no such value. The Date falls back
                 // from delivery time to submit time to now, so the header is always present and
@@ -608,21 +608,21 @@ namespace PstEngine
                 }
 
                 // A blank or Inbox folder: the message is created in the Inbox, not sent
-                var sendContent = new System.Net.Http.StringContent(
+                var inboxContent = new System.Net.Http.StringContent(
                     JsonConvert.SerializeObject(messageBody),
                     System.Text.Encoding.UTF8,
                     "application/json");
 
-                var sendResponse = await client.PostAsync($"{baseEndpoint}/mailFolders/inbox/messages", sendContent);
+                var inboxResponse = await client.PostAsync($"{baseEndpoint}/mailFolders/inbox/messages", inboxContent);
                 
-                if (sendResponse.IsSuccessStatusCode)
+                if (inboxResponse.IsSuccessStatusCode)
                 {
                     Logger.LogInfo("Email stored in Inbox via Graph API");
                     return true;
                 }
                 else
                 {
-                    var error = await sendResponse.Content.ReadAsStringAsync();
+                    var error = await inboxResponse.Content.ReadAsStringAsync();
                     throw new Exception($"Graph API error: {error}");
                 }
             }
@@ -779,10 +779,10 @@ namespace PstEngine
                         // Only the first match is kept. It is case-sensitive, so "Phone:" matches
                         // but "phone:" does not, and it is stored as the mobile phone number. For
                         // example, "Tel: +1 (555) 010-2000" gives "+1 (555) 010-2000".
-                        var phonePattern = Regex.Match(msg.Body, @"(?:Phone|Tel|Mobile):\s*([+\d \-\(\)]+)");
-                        if (phonePattern.Success)
+                        var phoneMatch = Regex.Match(msg.Body, @"(?:Phone|Tel|Mobile):\s*([+\d \-\(\)]+)");
+                        if (phoneMatch.Success)
                         {
-                            contactPayload["mobilePhone"] = phonePattern.Groups[1].Value.Trim();
+                            contactPayload["mobilePhone"] = phoneMatch.Groups[1].Value.Trim();
                         }
                     }
 

@@ -67,11 +67,11 @@ namespace PstEngine
                             if (useOAuth || !string.IsNullOrEmpty(oauthToken) || !string.IsNullOrEmpty(refreshToken))
                             {
                                 // First, try to get an access token from the refresh token
-                                string access_token = oauthToken;
+                                string accessToken = oauthToken;
                                 // A refresh happens only when no access token was given. A
                                 // supplied oauthToken is used as is, even if it has expired; the
                                 // catch block then handles the sign-in failure.
-                                if (string.IsNullOrEmpty(access_token) && !string.IsNullOrEmpty(refreshToken) && !string.IsNullOrEmpty(clientId) && !string.IsNullOrEmpty(clientSecret))
+                                if (string.IsNullOrEmpty(accessToken) && !string.IsNullOrEmpty(refreshToken) && !string.IsNullOrEmpty(clientId) && !string.IsNullOrEmpty(clientSecret))
                                 {
                                     Logger.LogInfo("Gmail: No access token provided, refreshing using refresh token");
                                     var oauthConfig = new OAuth2Config
@@ -86,12 +86,12 @@ namespace PstEngine
                                     oauthConfig.CodeVerifier = refreshToken;
                                     
                                     var tokenResponse = await TokenManager.RefreshTokenAsync("gmail", oauthConfig);
-                                    access_token = tokenResponse.access_token;
+                                    accessToken = tokenResponse.access_token;
                                 }
                                 
                                 // This also covers OAuth mode when neither an access token nor a
                                 // complete refresh setup was given.
-                                if (string.IsNullOrEmpty(access_token))
+                                if (string.IsNullOrEmpty(accessToken))
                                 {
                                     throw new Exception("Failed to obtain access token for Gmail");
                                 }
@@ -108,7 +108,7 @@ namespace PstEngine
                                     targetFolder = GetGmailAppPasswordFolder(dataType, msg);
                                 }
 
-                                return await SendViaGmailApiAsync(msg, access_token, targetFolder);
+                                return await SendViaGmailApiAsync(msg, accessToken, targetFolder);
                             }
                             else
                             {
