@@ -86,7 +86,7 @@ namespace PstEngine
                     rfc822.AppendLine();
                 }
 
-                // Use the new body formatter based on data type
+                // The body, formatted for its data type
                 rfc822.AppendLine(FormatBodyForDataType(msg, dataType));
 
                 if (hasAttachments)
@@ -187,8 +187,6 @@ namespace PstEngine
         private static async Task<bool> SaveCalendarToGmail(System.Net.Http.HttpClient client, MapiMessage msg, string destinationFolder)
         {
             Logger.LogInfo("Saving calendar event to Gmail");
-            
-            // Use the existing SaveEmailToGmail method but it will use the new formatted body
             return await SaveEmailToGmail(client, msg, destinationFolder, "Calendar");
         }
         
@@ -329,7 +327,7 @@ namespace PstEngine
                         };
                         // The refresh token travels to TokenManager in the CodeVerifier field of
                         // the config.
-                        config.CodeVerifier = refreshToken; // Temporarily using CodeVerifier to pass refreshToken
+                        config.CodeVerifier = refreshToken;
                         var tokenResponse = await TokenManager.RefreshTokenAsync("office365", config);
                         accessToken = tokenResponse.access_token;
                     }
